@@ -1,0 +1,12 @@
+namespace AceAddin
+{
+  enum AceAddinError
+  {
+    None,
+    NotInitialized,
+    Disconnected,
+    Connecting,
+    MissingParameter,
+    BadParameter
+  }
+} // namespace AceAddin
