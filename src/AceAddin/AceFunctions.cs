@@ -111,6 +111,11 @@ namespace AceAddin
         m_TokenTimer = null;
       }
 
+      ClockThread.Instance.RemoveThreadItem(m_DataThreadItem);
+      ClockThread.Instance.RemoveThreadItem(m_ConnectionThreadItem);
+      ClockThread.Instance.RemoveThreadItem(m_TokenThreadItem);
+      m_Helper.EndDownloads();
+
       Logger.WriteInfo("===========================================================");
       Logger.WriteInfo("Close Ace Functions");
       Logger.WriteInfo("===========================================================");
@@ -378,7 +383,8 @@ namespace AceAddin
                     as DataContractSerializerOperationBehavior;
 
 
-        dataContractBehavior.MaxItemsInObjectGraph = int.MaxValue;
+        if (dataContractBehavior != null) // Mono's client operations carry none
+          dataContractBehavior.MaxItemsInObjectGraph = int.MaxValue;
       }
 
       return true;
@@ -465,12 +471,20 @@ namespace AceAddin
       var s = m_Helper.GetToken(iisUrl, userId, password, software + " v" + version, machine, ref vals);
       Logger.WriteVerbose("Dealer GetToken returned: {0}", s == null ? "null" : "token received");
 
-      string core;
+      string core, downloads;
+
+      if (vals.TryGetValue("downloads", out downloads))
+      {
+        // a reconnect logs in again
+        m_Helper.EndDownloads();
+        m_Helper.StartDownloads(downloads, userId, GetAppFolder());
+      }
 
       if (!vals.TryGetValue("CoreUrl", out core) || string.IsNullOrEmpty(core))
       {
         // nowhere to go
         Logger.WriteError("bad IIS token - no core to connect to");
+        ErrorMsgInfo.LoginError = m_Helper.ConnectionError;
         return s;
       }
 

@@ -7,7 +7,6 @@ using System.Web;
 using AddinExpress.RTD;
 
 using Lanralin.Core;
-using AceEdgeAddIn;
 
 namespace AceAddin
 {

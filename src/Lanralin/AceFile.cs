@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 
 namespace Lanralin
 {
@@ -21,14 +22,35 @@ namespace Lanralin
             }
         }
 
+        /// <summary>
+        /// A path in the temp folder for the user's file; its folder is made when missing.
+        /// </summary>
         public string GetTempFileName(string userName, string fileName)
         {
-            return null;
+            string dir = Path.Combine(Path.GetTempPath(), "Lanralin", userName ?? "");
+            Directory.CreateDirectory(dir);
+            return Path.Combine(dir, fileName);
         }
 
+        /// <summary>
+        /// Moves target to dest, replacing dest, and gives it the last write time. False when it
+        /// could not.
+        /// </summary>
 	    public static bool MoveFileWithTime(string target, string dest, DateTime time)
 	    {
-            return false;
+            try
+            {
+                if (File.Exists(dest))
+                    File.Delete(dest);
+                File.Move(target, dest);
+                File.SetLastWriteTime(dest, time);
+                return true;
+            }
+            catch (Exception ex)
+            {
+                Logger.WriteException(ex, "cannot move " + target + " to " + dest);
+                return false;
+            }
 	    }
 
     }

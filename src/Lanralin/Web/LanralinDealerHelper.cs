@@ -431,7 +431,26 @@ namespace Lanralin.Web
 
     private bool DownLoadFile(string url, DealerFileInfo dfi, string downDir)
     {
-      return false;
+      string name = Path.GetFileName(dfi.Name);
+      string temp = AceFile.Instance.GetTempFileName(m_DownloadInfo.User, name);
+      try
+      {
+        HttpWebRequest httpReq = WebRequest.Create(url.TrimEnd('/') + "/" + dfi.Name) as HttpWebRequest;
+        SetReqProxy(httpReq);
+
+        using (WebResponse resp = httpReq.GetResponse())
+        using (FileStream fs = File.Create(temp))
+        {
+          resp.GetResponseStream().CopyTo(fs);
+        }
+      }
+      catch (Exception ex)
+      {
+        Logger.WriteException(ex, "failed to download " + dfi.Name);
+        return false;
+      }
+
+      return AceFile.MoveFileWithTime(temp, Path.Combine(downDir, name), dfi.Date);
     } // DownloadFile
 
 
