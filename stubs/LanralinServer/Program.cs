@@ -5,6 +5,7 @@
 using System;
 using System.IO;
 using System.ServiceModel;
+using System.ServiceModel.Description;
 using System.Threading;
 using Lanralin.Core;
 
@@ -40,11 +41,12 @@ namespace LanralinServer
       binding.MaxReceivedMessageSize = 999999;
       binding.ReaderQuotas.MaxStringContentLength = 999999;
       var host = new ServiceHost(new CoreService(data));
+      host.Description.Behaviors.Add(new ServiceThrottlingBehavior { MaxConcurrentCalls = 1000, MaxConcurrentSessions = 1000, MaxConcurrentInstances = 1000 });
       host.AddServiceEndpoint(typeof(ILanralinSession), binding, coreUrl + "/Lanralin/Core/LanralinSession");
       host.AddServiceEndpoint(typeof(ISpreadService), binding, coreUrl + "/Lanralin/Core/LanralinSpread");
       host.Open();
 
-      var dealer = new DealerServer(int.Parse(dealerPort), coreUrl, user, password, downloads ?? Path.GetTempPath(), iis);
+      var dealer = new DealerServer(int.Parse(dealerPort), coreUrl, user, password, downloads ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Downloads"), iis);
       dealer.Start();
 
       Console.WriteLine("LanralinServer: core {0}, dealer {1} ({2}), user {3}", coreUrl, dealer.Url, iis ? "IIS" : "ext", user);
