@@ -36,6 +36,8 @@ namespace LanralinServer
         }
       }
 
+      // Mono's WCF keeps a pool thread for each open session
+      ThreadPool.SetMinThreads(100, 100);
       var coreUrl = "net.tcp://127.0.0.1:" + corePort;
       var binding = new NetTcpBinding(SecurityMode.None, false);
       binding.MaxReceivedMessageSize = 999999;

@@ -85,6 +85,12 @@ namespace AceAddin.Tests
     static readonly string[] Keys = { Settings, @"Software\Classes\Solvelin.AceRTDServer", @"Software\Microsoft\Office\Excel\Addins" };
     readonly Dictionary<string, Dictionary<string, object>> m_Saved = new Dictionary<string, Dictionary<string, object>>();
 
+    // Mono's WCF keeps a pool thread for each channel that earlier sheets left open
+    static Sheet()
+    {
+      ThreadPool.SetMinThreads(100, 100);
+    }
+
     public Sheet(string coreUrl, string iisUrl = null, string password = "", string itemsCall = null, bool threadMode = true)
     {
       foreach (var name in Keys)
