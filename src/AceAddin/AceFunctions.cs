@@ -1029,6 +1029,7 @@ namespace AceAddin
             }
             m_LastExError = exp.Message;
             ErrorMsgInfo.LastExError = exp.Message;
+            ReinitServices(); // as for a faulted channel: Mono's stays Opened when its connection breaks
           }
 
           if (res == null)

@@ -27,10 +27,11 @@ namespace AceAddin.Tests
 
     public Server() : this(false, null) { }
 
-    internal Server(bool iis, string downloads)
+    // ports: those of an earlier server, else free ones
+    internal Server(bool iis, string downloads, Server ports = null)
     {
-      CorePort = FreePort();
-      DealerPort = FreePort();
+      CorePort = ports == null ? FreePort() : ports.CorePort;
+      DealerPort = ports == null ? FreePort() : ports.DealerPort;
       var exe = Path.Combine(Folder, "LanralinServer.exe");
       var args = string.Format("\"{0}\" --core-port {1} --dealer-port {2} --user {3} --password {4}{5}{6}", exe, CorePort, DealerPort, User, Password,
         iis ? " --iis" : "", downloads == null ? "" : " --downloads \"" + downloads + "\"");
@@ -64,7 +65,8 @@ namespace AceAddin.Tests
 
     public void Dispose()
     {
-      m_Process.Kill();
+      if (!m_Process.HasExited) m_Process.Kill();
+      m_Process.WaitForExit();
     }
 
     static int FreePort()

@@ -96,6 +96,22 @@ namespace AceAddin.Tests
     }
 
     [Fact]
+    public void ReconnectsWhenTheChannelFaults()
+    {
+      using (var server = new Server(false, null))
+      using (new Sheet(server.CoreUrl))
+      {
+        Assert.Equal(1523.4, Sheet.Wait(() => F.ACE("TA25", "last")));
+        server.Dispose();
+        using (var again = new Server(false, null, server))
+        {
+          Assert.Equal("Tel Aviv 35", Sheet.Wait(() => F.ACE("TA25", "name")));
+          Assert.Contains("Login alice", again.Lines);
+        }
+      }
+    }
+
+    [Fact]
     public void RegisterThenUnregister()
     {
       using (new Sheet(m_Server.CoreUrl))
