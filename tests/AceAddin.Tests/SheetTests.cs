@@ -83,16 +83,18 @@ namespace AceAddin.Tests
     [Fact]
     public void DirectModeConnectsAndItemsCallSplitsTheRequests()
     {
-      var from = m_Server.Lines.Count;
-      using (new Sheet(m_Server.CoreUrl, itemsCall: "1", threadMode: false))
+      using (var server = new Server(false, null))
       {
-        Assert.Equal(1523.4, Sheet.Wait(() => F.ACE("TA25", "last")));
-        Assert.Equal("Tel Aviv 35", Sheet.Wait(() => F.ACE("TA25", "name")));
-        Assert.Contains("Connected:   True", Sheet.WaitDump("Connected"));
+        using (new Sheet(server.CoreUrl, itemsCall: "1", threadMode: false))
+        {
+          Assert.Equal(1523.4, Sheet.Wait(() => F.ACE("TA25", "last")));
+          Assert.Equal("Tel Aviv 35", Sheet.Wait(() => F.ACE("TA25", "name")));
+          Assert.Contains("Connected:   True", Sheet.WaitDump("Connected"));
+        }
+        var asked = server.Lines.Where(l => l.StartsWith("RtdList alice:")).ToList();
+        Assert.Contains("RtdList alice: Ace", asked);
+        Assert.DoesNotContain("RtdList alice: Ace Ace", asked);
       }
-      var asked = m_Server.Lines.Skip(from).Where(l => l.StartsWith("RtdList alice:")).ToList();
-      Assert.Contains("RtdList alice: Ace", asked);
-      Assert.DoesNotContain("RtdList alice: Ace Ace", asked);
     }
 
     [Fact]
