@@ -132,18 +132,6 @@ namespace AceAddin
 
       if (ThreadMode)
       {
-        if (m_DataThreadItem == null)
-        {
-          m_DataThreadItem = new ClockItem(OnDataThread, "DataThread", m_DataTimerInterval);
-          ClockThread.Instance.AddThreadItem(m_DataThreadItem);
-        }
-
-        if (m_ConnectionThreadItem == null)
-        {
-          m_ConnectionThreadItem = new ClockItem(CheckConnectionThreadItem, "ConnectionThread", 1000);
-          ClockThread.Instance.AddThreadItem(m_ConnectionThreadItem);
-        }
-
         if (m_TokenThreadItem == null)
         {
           m_TokenThreadItem = new ClockItem(TokenThreadItemCallback, "TokenThreadItem", 60000);
@@ -251,6 +239,21 @@ namespace AceAddin
           }
 
           m_ConnectionTimer = new System.Threading.Timer(cb, null, 0, -1);
+        }
+        else
+        {
+          // as the timers: after the registry's data interval and this instance's login
+          if (m_DataThreadItem == null)
+          {
+            m_DataThreadItem = new ClockItem(OnDataThread, "DataThread", m_DataTimerInterval);
+            ClockThread.Instance.AddThreadItem(m_DataThreadItem);
+          }
+
+          if (m_ConnectionThreadItem == null)
+          {
+            m_ConnectionThreadItem = new ClockItem(CheckConnectionThreadItem, "ConnectionThread", 1000);
+            ClockThread.Instance.AddThreadItem(m_ConnectionThreadItem);
+          }
         }
 
         Logger.WriteInfo("All services Init Ok - {0}", ret);
@@ -543,7 +546,8 @@ namespace AceAddin
 
     private void DoTokenTimer()
     {
-      if (string.IsNullOrEmpty(m_IISUrl) || string.IsNullOrEmpty(m_UserId) || m_SessionClient == null)
+      // the clients are static: a new instance has no token until its dealer login
+      if (string.IsNullOrEmpty(m_IISUrl) || string.IsNullOrEmpty(m_UserId) || m_SessionClient == null || m_LoginToken == null)
       {
         return;
       }

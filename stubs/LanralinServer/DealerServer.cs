@@ -99,7 +99,10 @@ namespace LanralinServer
     {
       CoreToken tok;
       if (oldToken == null || !CoreToken.TryParse(oldToken, out tok, false, false) || tok.UserId != m_User)
+      {
+        Console.WriteLine("Dealer RenewToken refused");
         return null;
+      }
       return NewToken(tok.Software, tok.Machine);
     }
 

@@ -38,6 +38,22 @@ namespace AceAddin.Tests
       }
     }
 
+    // Excel ends the RTD server with its last cell and starts another in the same process
+    [Fact]
+    public void ThreadModeSheetStartedAgainGetsItsValuesWithNoRefusedRenewal()
+    {
+      using (var server = new Server())
+      {
+        for (int i = 0; i < 3; i++)
+          using (new Sheet(null, server.DealerUrl, Server.Password))
+          {
+            Assert.Equal(1523.4, Sheet.Wait(() => F.ACE("TA25", "last")));
+            Assert.Contains("Connected:   True", Sheet.WaitDump("Connected:   True"));
+          }
+        Assert.DoesNotContain(server.Lines, l => l == "Dealer RenewToken refused" || l.StartsWith("RenewToken") && l != "RenewToken ok");
+      }
+    }
+
     [Fact]
     public void TokenIsRenewedEveryMinute()
     {

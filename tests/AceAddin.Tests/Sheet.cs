@@ -93,7 +93,7 @@ namespace AceAddin.Tests
       ThreadPool.SetMinThreads(100, 100);
     }
 
-    public Sheet(string coreUrl, string iisUrl = null, string password = "", string itemsCall = null, bool threadMode = true)
+    public Sheet(string coreUrl, string iisUrl = null, string password = "", string itemsCall = null, bool threadMode = true, int dataInterval = 200)
     {
       foreach (var name in Keys)
       {
@@ -115,7 +115,7 @@ namespace AceAddin.Tests
       }
       Properties.Settings.Default["ThreadMode"] = threadMode;
       Properties.Settings.Default["RtdInterval"] = 200;
-      Properties.Settings.Default["DataInterval"] = 200;
+      Properties.Settings.Default["DataInterval"] = dataInterval;
       XLLModule.RegisterXLL(typeof(XLLModule));
       RTDModule.RTDServerRegister(typeof(RTDModule));
       new XLLModule();

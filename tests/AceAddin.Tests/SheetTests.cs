@@ -98,6 +98,24 @@ namespace AceAddin.Tests
     }
 
     [Fact]
+    public void ThreadModePollsAtTheDataIntervalAsTimerModeDoes()
+    {
+      using (var server = new Server(false, null))
+      {
+        var asked = new int[2];
+        foreach (var threadMode in new[] { false, true })
+          using (new Sheet(server.CoreUrl, threadMode: threadMode, dataInterval: 2000))
+          {
+            Assert.Equal(1523.4, Sheet.Wait(() => F.ACE("TA25", "last")));
+            var before = server.Lines.Count(l => l.StartsWith("RtdList"));
+            Thread.Sleep(8000);
+            asked[threadMode ? 1 : 0] = server.Lines.Count(l => l.StartsWith("RtdList")) - before;
+          }
+        Assert.True(asked[1] < 2 * asked[0], string.Format("thread mode {0} requests, timer mode {1}", asked[1], asked[0]));
+      }
+    }
+
+    [Fact]
     public void ReconnectsWhenTheChannelFaults()
     {
       using (var server = new Server(false, null))
