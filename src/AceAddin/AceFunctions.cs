@@ -116,6 +116,16 @@ namespace AceAddin
       ClockThread.Instance.RemoveThreadItem(m_TokenThreadItem);
       m_Helper.EndDownloads();
 
+      if (m_CounterThTimer != null)
+      {
+        m_CounterThTimer.Dispose();
+      }
+
+      if (m_CounterTTimer != null)
+      {
+        m_CounterTTimer.Dispose();
+      }
+
       Logger.WriteInfo("===========================================================");
       Logger.WriteInfo("Close Ace Functions");
       Logger.WriteInfo("===========================================================");
@@ -198,6 +208,16 @@ namespace AceAddin
 
     void InitCounterTimers()
     {
+      if (m_CounterThTimer != null)
+      {
+        m_CounterThTimer.Dispose();
+      }
+
+      if (m_CounterTTimer != null)
+      {
+        m_CounterTTimer.Dispose();
+      }
+
       m_CounterThTimer = new System.Threading.Timer(OnThTimer);
       m_CounterThTimer.Change(0, 1000);
 

@@ -38,9 +38,9 @@ namespace AceAddin
 
     public void Perform()
     {
+      if (m_InPerform) return;
       try
       {
-        if (m_InPerform) return;
         m_InPerform = true;
         if (!IsToPerform()) return;
 

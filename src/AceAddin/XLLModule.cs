@@ -754,7 +754,7 @@ namespace AceAddin {
                 return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, "Solvelin.AceRTDServer", "", "AceFunction", "ACEBOND", item, field, rate, FixDateTimeToString(calcDate), coupon, nvc, nminf, linkedAsset, tax, commission, taxMode, buyer, infsetName));
             }
             public static object ACEFLOWCELL(object item, object row, object field, [Optional] object rate, [Optional] string calcDate, [Optional] object coupon, [Optional] object nvc, [Optional] object nminf, [Optional] object linkedAsset, [Optional] object tax, [Optional] object commission, [Optional] object taxMode, [Optional] object buyer, [Optional] object infsetName) {
-                return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, "Solvelin.AceRTDServer", "", "AceFunction", "ACEFLOWCELL", item, row, field, rate, FixDateTimeToString(calcDate), coupon, nvc, nminf, linkedAsset, tax, commission, taxMode, buyer));
+                return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, "Solvelin.AceRTDServer", "", "AceFunction", "ACEFLOWCELL", item, row, field, rate, FixDateTimeToString(calcDate), coupon, nvc, nminf, linkedAsset, tax, commission, taxMode, buyer, infsetName));
             }
             public static object ACENS(object item, object tau, object beta1, object beta2, object beta3, [Optional] object rate, [Optional] string calcDate, [Optional] object coupon, [Optional] object nvc, [Optional] object nminf, [Optional] object linkedAsset, [Optional] object tax, [Optional] object commission, [Optional] object taxMode, [Optional] object buyer, [Optional] object infsetName) {
                 return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, "Solvelin.AceRTDServer", "", "AceFunction", "ACENS", item, tau, beta1, beta2, beta3, rate, FixDateTimeToString(calcDate), coupon, nvc, nminf, linkedAsset, tax, commission, taxMode, buyer, infsetName));
@@ -880,7 +880,9 @@ namespace AceAddin {
             }
             public static object ACEHISTSTAT(object itemId, string cycle, string field, string func, [Optional] string date1, [Optional] string date2)
             {
-                if (!IsCycleParam(date1, field) && !String.IsNullOrEmpty(date2))
+                // As in ACEHIST: unless the last date and a field are given, the call is taken to
+                // have left out cycle. A call with a cycle and one date or none is shifted too.
+                if (!IsCycleParam(date2, field))
                 {
                     date2 = date1; date1 = func; func = field; field = cycle; cycle = String.Empty;
                 }
@@ -966,10 +968,10 @@ namespace AceAddin {
                 // Each piece keeps at most 254 characters of longStr so that, with the '&' marker
                 // added, it fits Excel's 255-character limit on one RTD topic string.
                 int maxLen = 254; // each part gets a concatenation char, so max length = 254+1 = 255
-                // One piece for each started 255 characters. Lengths 0 to 254 give one piece. A
-                // length of 600 gives 600/255 + 1 = 3 pieces: 254 characters plus '&', another 254
+                // One piece for each started 254 characters. Lengths 0 to 254 give one piece. A
+                // length of 600 gives 599/254 + 1 = 3 pieces: 254 characters plus '&', another 254
                 // plus '&', then the last 92.
-                int maxparts = (longStr.Length / (maxLen + 1)) + 1;  // max 255 chars and one char for concatenation
+                int maxparts = ((longStr.Length - 1) / maxLen) + 1;  // max 254 chars and one char for concatenation
                 // Slots 0 to 3 hold the RTD prog id, the server, the "AceFunction" topic and the
                 // function key. The string pieces start right after them.
                 int startParam = 4;

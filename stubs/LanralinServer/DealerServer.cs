@@ -72,6 +72,8 @@ namespace LanralinServer
           Reply(context.Response, Json(RenewToken(form["oldToken"]), "token refused"));
         else if (m_IIS && path == "")
           LoginPage(context, form);
+        else if (m_IIS && path == "Default.aspx")
+          Reply(context.Response, "<html><body>" + (LoggedIn(req) ? "<span>Welcome <strong>" + SecurityElement.Escape(m_User) + "</strong></span>" : "") + "</body></html>");
         else if (m_IIS && path == "Lanralin/CorePerms.svc/GetToken")
           Reply(context.Response, LoggedIn(req)
             ? Xml("GetTokenResult", "<Token>" + NewToken(req.QueryString["program"], req.QueryString["machineName"]) + "</Token><CoreUrl>" + m_CoreUrl + "</CoreUrl>")
@@ -153,7 +155,10 @@ namespace LanralinServer
       {
         lock (m_Sessions)
           m_Sessions[cookie.Value] = true;
-        body = "<span>Welcome <strong>" + SecurityElement.Escape(m_User) + "</strong></span>";
+        // as ASP.NET does, the page that greets the user is behind a redirect
+        context.Response.StatusCode = 302;
+        context.Response.RedirectLocation = "Default.aspx";
+        body = "<h2>Object moved to <a href=\"Default.aspx\">here</a>.</h2>";
       }
       else
       {

@@ -48,6 +48,9 @@ namespace AceAddin.Tests
       {
         Assert.Equal(1488.25, Sheet.Wait(() => F.ACEHIST("TA25", "D", "2020-02-01", "close")));
         Assert.Equal(1490.5, Sheet.Wait(() => F.ACEHIST("TA25", "2020-02-01", "close")));
+        Assert.Equal(1501.5, Sheet.Wait(() => F.ACEHISTSTAT("TA25", "close", "avg", "2020-02-01", "2020-03-01")));
+        Assert.Equal(1533.0, Sheet.Wait(() => F.ACEHISTSTAT("TA25", "D", "close", "max", "", "2020-03-01")));
+        Assert.Equal(12.5, Sheet.Wait(() => F.ACEFLOWCELL("1135912", 1, "payment", infsetName: "CPI2")));
         // a serial number at or after 1970 is a date; "rt" stays
         Assert.Equal(4.12, Sheet.Wait(() => F.ACEYIELD("1135912")));
         Assert.Equal(4.5, Sheet.Wait(() => F.ACEBOND("1135912", "yield", Type.Missing, 43862.0)));

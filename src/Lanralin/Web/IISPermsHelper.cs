@@ -98,10 +98,9 @@ namespace Lanralin.Web {
                 var iispage = responseReader.ReadToEnd();
                 responseReader.Close();
 
-                // The __VIEWSTATE hidden field appears only on ASP.NET WebForms pages. m_IIS is
-                // only ever set to true here, so an earlier IIS result survives a later login.
-                if (iispage.Contains("__VIEWSTATE"))
-                    m_IIS = true;
+                // The __VIEWSTATE hidden field appears only on ASP.NET WebForms pages. Each login
+                // decides the server kind anew.
+                m_IIS = iispage.Contains("__VIEWSTATE");
                 
                 string viewstate = null;
                 string viewvalidation = null;
@@ -152,10 +151,18 @@ namespace Lanralin.Web {
                 if ((webr == null) || ((webr.StatusCode != HttpStatusCode.Found) && (webr.StatusCode != HttpStatusCode.OK))) {
                     ConnectionError = "!iiserr!login!http response";
                     Logger.WriteError("Failed to login to {0}. Http error = {1} {2}", url, webr.StatusCode, webr.StatusDescription);
+                    webResponse.Close();
                     return false;
                 }
 
-                    // IIS needs us to request the login response form
+                    // IIS needs us to request the login response form, which a 302 names
+                    if (webr.StatusCode == HttpStatusCode.Found) {
+                        webResponse.Close();
+                        webRequest = WebRequest.Create(new Uri(new Uri(url), webr.Headers[HttpResponseHeader.Location])) as System.Net.HttpWebRequest;
+                        webRequest.CookieContainer = m_Cookies;
+                        webRequest.UserAgent = "Mozilla/5.0 (compatible; MSIE 9.0; Windows NT 6.1; Trident/5.0)";
+                        SetReqProxy(webRequest);
+                    }
                     webResponse = webRequest.GetResponse();
                     // The returned page is searched for an error message before the user name
                     // check.

@@ -71,9 +71,9 @@ namespace Lanralin.Web
         HttpWebRequest webRequest = WebRequest.Create(url) as HttpWebRequest;
         SetReqProxy(webRequest);
     
-        StreamReader stmr = new StreamReader(webRequest.GetResponse().GetResponseStream());
-        string sResponse = stmr.ReadToEnd();
-        stmr.Close();
+        string sResponse;
+        using (StreamReader stmr = new StreamReader(webRequest.GetResponse().GetResponseStream()))
+          sResponse = stmr.ReadToEnd();
 
         VersionRespJs res = fastJSON.json.ToObject<VersionRespJs>(sResponse);
         if(string.IsNullOrEmpty(res.error))
@@ -133,7 +133,7 @@ namespace Lanralin.Web
           return "!error!token!" + jsonresp.error;
         }
 
-        foreach (var s in jsonresp.services.Keys)
+        foreach (var s in (jsonresp.services ?? new Dictionary<string, ServiceInfoJs>()).Keys)
         {
           var key = s;
           if (key == "toren") key = "TorenUrl";
@@ -213,6 +213,7 @@ namespace Lanralin.Web
           Logger.WriteError("Failed to login to {0}. Http error = {1} {2}",
             url, HttpWResp.StatusCode, HttpWResp.StatusDescription);
         }
+        webResponse.Close();
         return "!error!http";
       }
 
