@@ -41,7 +41,6 @@ namespace AceAddin
 		private ADXRTDTopic AceFunction15;
 		private ADXRTDTopic AceFunction16;
 		private System.ComponentModel.IContainer components;
-		private int tno;
 
 		public RTDModule()
 		{
@@ -324,7 +323,7 @@ namespace AceAddin
 			this.AceFunction0.String02 = "*";
 			this.AceFunction0.Tag = "";
 			this.AceFunction0.UseStoredValue = true;
-			this.AceFunction0.RefreshData += new AddinExpress.RTD.ADXRefreshData_EventHandler(this.AceFunctions0_RefreshData);
+			this.AceFunction0.RefreshData += new AddinExpress.RTD.ADXRefreshData_EventHandler(this.AceFunction0_RefreshData);
 			this.AceFunction0.Disconnect += new System.EventHandler(this.AceFunction_Disconnect);
 			this.AceFunction0.Connect += new System.EventHandler(this.AceFunction0_Connect);
 
@@ -451,7 +450,7 @@ namespace AceAddin
 			Connect(sender, 0, AceFunction0);
 		}
 
-		private object AceFunctions0_RefreshData(object sender)
+		private object AceFunction0_RefreshData(object sender)
 		{
 			return RefreshData(sender, 0);
 		}
