@@ -251,14 +251,12 @@ namespace AceAddin
           if (m_DataTimer != null)
             m_DataTimer.Change(0, -1);
 
-          TimerCallback cb = CheckConnectionTimer;
-
           if (m_ConnectionTimer != null)
           {
             m_ConnectionTimer.Dispose();
           }
 
-          m_ConnectionTimer = new System.Threading.Timer(cb, null, 0, -1);
+          m_ConnectionTimer = new System.Threading.Timer(CheckConnectionTimer, null, 0, -1);
         }
         else
         {
@@ -402,8 +400,7 @@ namespace AceAddin
       foreach (OperationDescription op in operations)
       {
         DataContractSerializerOperationBehavior dataContractBehavior =
-                op.Behaviors.Find<DataContractSerializerOperationBehavior>()
-                    as DataContractSerializerOperationBehavior;
+                op.Behaviors.Find<DataContractSerializerOperationBehavior>();
 
 
         if (dataContractBehavior != null) // Mono's client operations carry none
@@ -636,7 +633,7 @@ namespace AceAddin
           return;
         }
         Logger.WriteVerbose("IIS token renewal ok");
-        ErrorMsgInfo.RefreshToken = string.Format("IIS token renewal ok");
+        ErrorMsgInfo.RefreshToken = "IIS token renewal ok";
       }
       catch (Exception exp)
       {
@@ -845,8 +842,7 @@ namespace AceAddin
 
         try
         {
-          string s = null;
-          s = m_SessionClient.Login(m_UserId, m_LoginToken);
+          string s = m_SessionClient.Login(m_UserId, m_LoginToken);
 
           if (s == null || s.StartsWith("!error!"))
           {
@@ -929,7 +925,7 @@ namespace AceAddin
         if (LocalFuncInfo.IsLocalFunc(funcName))
         {
           var local = new LocalFuncInfo(funcName, args);
-          local.Value = "#NotArrived";
+          local.Value = SpreadFuncInfo.cNotArrived;
 
           m_LocalDataFunc.Add(key, local);
           return;
@@ -937,7 +933,7 @@ namespace AceAddin
 
         var func = new SpreadFuncInfo(funcName, args);
         func.LastAccess = DateTime.Now;
-        func.Value = "#NotArrived";
+        func.Value = SpreadFuncInfo.cNotArrived;
 
         m_DataCache.Add(key, func);
       }
@@ -1074,7 +1070,7 @@ namespace AceAddin
                 if (o == null)
                 {
                   // error in getting value
-                  specRes.Value = "#N/A";
+                  specRes.Value = SpreadFuncInfo.cNotAvailable;
                 }
                 else
                 {
@@ -1082,7 +1078,7 @@ namespace AceAddin
                 }
               }
 
-              if (specRes != null && (o == null || specRes.Value.ToString() == "#N/A"))
+              if (specRes != null && (o == null || specRes.Value.ToString() == SpreadFuncInfo.cNotAvailable))
               {
                 ErrorMsgInfo.LastRecvNaValue = string.Format("err val: {0} ({1}) = {2}", specRes.FuncName, LocalFuncInfo.ArrayToString(specRes.Args), res[i]);
               }
@@ -1260,7 +1256,7 @@ namespace AceAddin
           return "#NA";
         }
 
-        if (sp.Value != null && sp.Value.ToString() == "#NotArrived")
+        if (sp.Value != null && sp.Value.ToString() == SpreadFuncInfo.cNotArrived)
         {
           // data not yet arrived
           ErrorMsgInfo.LastRetNaValue = string.Format("found in cach val: {0} ({1}) = {2}", sp.FuncName, LocalFuncInfo.ArrayToString(sp.Args), "#NA");
