@@ -691,19 +691,13 @@ namespace AceAddin {
             /// throws when clusterStr is null.
             /// </summary>
             public static object ACELIST(object clusterStr, int itemno, [Optional] int maxitems, [Optional] string field) {
-                string funcName = "ACELIST";
-                string strp = clusterStr.ToString();
-                return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, GetParameters(funcName, strp, itemno, maxitems, field)));
+                return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, GetParameters("ACELIST", clusterStr.ToString(), itemno, maxitems, field)));
             }
             public static object ACEGRID(object clusterStr, int itemno, [Optional] int maxitems, [Optional] string field) {
-                string funcName = "ACEGRID";
-                string strp = clusterStr.ToString();
-                return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, GetParameters(funcName, strp, itemno, maxitems, field)));
+                return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, GetParameters("ACEGRID", clusterStr.ToString(), itemno, maxitems, field)));
             }
             public static object ACECONTEXT(object clusterStr, [Optional] string param) {
-                string funcName = "ACECONTEXT";
-                string strp = clusterStr.ToString();
-                return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, GetParameters(funcName, strp, param)));
+                return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, GetParameters("ACECONTEXT", clusterStr.ToString(), param)));
             }
             public static object ACECLUSTER(object clusterStr) {
                 return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, "Solvelin.AceRTDServer", "", "AceFunction", "ACECLUSTER", clusterStr));
@@ -722,8 +716,7 @@ namespace AceAddin {
             /// position in the RTD call depends on the length of clusterStr.
             /// </summary>
             public static object ACESTAT(object clusterStr, string fieldName, string funcName, string field2Name) {
-                string strp = clusterStr.ToString();
-                return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, GetParameters("ACESTAT", strp, fieldName, funcName, field2Name)));
+                return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, GetParameters("ACESTAT", clusterStr.ToString(), fieldName, funcName, field2Name)));
             }
             public static object ACEPARAM(string symbol, string param) {
                 return Check(Module.CallWorksheetFunction(ADXExcelWorksheetFunction.RTD, "Solvelin.AceRTDServer", "", "AceFunction", "ACEPARAM", symbol, param));
