@@ -490,9 +490,8 @@ namespace Lanralin.Web {
         /// </summary>
         private string ExtractParam(string s, string param)
         {
-            String marker = param;
             String valMarker = "value=\"";
-            int startPos = s.IndexOf(marker);
+            int startPos = s.IndexOf(param);
             int valPos = s.IndexOf(valMarker,startPos);
             int valStart = valPos + valMarker.Length;
             int valEnd = s.IndexOf("\"",valStart);

@@ -379,14 +379,14 @@ namespace Lanralin.Web
       if (url == null)
         throw new AceException("url is null");
 
-      string sFtpResponse="";
+      string sListResponse="";
       try
       {
         HttpWebRequest httpReq = WebRequest.Create(url) as HttpWebRequest;
         SetReqProxy(httpReq);
     
         StreamReader stmr = new StreamReader(httpReq.GetResponse().GetResponseStream());
-        sFtpResponse = stmr.ReadToEnd();
+        sListResponse = stmr.ReadToEnd();
         stmr.Close();
       }
       catch(Exception ex)
@@ -398,7 +398,7 @@ namespace Lanralin.Web
       Regex regex = new Regex(@"<br>\s*([^<>]*?)\s+(\d+)\s*<a href=[^>]+>([^<]+)</a?",
         RegexOptions.IgnoreCase);
 
-      MatchCollection matches = regex.Matches(sFtpResponse);
+      MatchCollection matches = regex.Matches(sListResponse);
       List<DealerFileInfo> files_available = new List<DealerFileInfo>();
 
       foreach (Match match in matches)
