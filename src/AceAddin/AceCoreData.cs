@@ -22,7 +22,7 @@ namespace AceAddin
         public double TCounter { get; set; }
         
         // cached data set count
-        public int ChachedDataCount { get; set; }
+        public int CachedDataCount { get; set; }
 
         public double TotalRequestFuncs { get; set; }
         public double TotalReceivFuncs { get; set; }
@@ -46,7 +46,7 @@ namespace AceAddin
             s.AppendLine(String.Format("   Connected:   {0};", IsConnected));
             s.AppendLine(String.Format("   AppFolder:  {0};", AppFolder ?? "null"));
             s.AppendLine(String.Format("   DataTimerInterval:  {0};", DataTimerInterval));
-            s.AppendLine(String.Format("   CachedDataCount:   {0};", ChachedDataCount));
+            s.AppendLine(String.Format("   CachedDataCount:   {0};", CachedDataCount));
             s.AppendLine(String.Format("   session=    {0};", SessionId ?? "null"));
             s.AppendLine(String.Format("   LoginToken= {0};", LoginToken ?? "null"));
             s.AppendLine(String.Format("   TRQF={0} ,RQF={1} ,TRCF={2}, RCF={3}, ATC={4}, RTC={5}, GDC={6}", TotalRequestFuncs, RequestFuncs,

@@ -1129,7 +1129,7 @@ namespace AceAddin
       core.IsConnected = Connected;
       lock (m_DataCache)
       {
-        core.ChachedDataCount = m_DataCache.Count;
+        core.CachedDataCount = m_DataCache.Count;
       }
       core.SessionId = m_SessionId;
       core.AppFolder = GetAppFolder();
