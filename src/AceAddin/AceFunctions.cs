@@ -115,16 +115,7 @@ namespace AceAddin
       ClockThread.Instance.RemoveThreadItem(m_ConnectionThreadItem);
       ClockThread.Instance.RemoveThreadItem(m_TokenThreadItem);
       m_Helper.EndDownloads();
-
-      if (m_CounterThTimer != null)
-      {
-        m_CounterThTimer.Dispose();
-      }
-
-      if (m_CounterTTimer != null)
-      {
-        m_CounterTTimer.Dispose();
-      }
+      DisposeCounterTimers();
 
       Logger.WriteInfo("===========================================================");
       Logger.WriteInfo("Close Ace Functions");
@@ -206,7 +197,7 @@ namespace AceAddin
       return ret;
     }
 
-    void InitCounterTimers()
+    void DisposeCounterTimers()
     {
       if (m_CounterThTimer != null)
       {
@@ -217,6 +208,11 @@ namespace AceAddin
       {
         m_CounterTTimer.Dispose();
       }
+    }
+
+    void InitCounterTimers()
+    {
+      DisposeCounterTimers();
 
       m_CounterThTimer = new System.Threading.Timer(OnThTimer);
       m_CounterThTimer.Change(0, 1000);
